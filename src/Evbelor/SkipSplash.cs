@@ -1,0 +1,24 @@
+using System;
+using System.Threading.Tasks;
+using UnityEngine;
+using UnityEngine.Rendering;
+
+namespace Evbelor
+{
+    public class SkipSplash : MonoBehaviour
+    {
+        /// <summary>
+        /// 遊戲啟動初始化時 跳過 UnitySplashScreen
+        /// </summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSplashScreen)]
+        static void BeforeSplashScreen()
+        {
+            AsyncSkip();
+        }
+
+        static async void AsyncSkip()
+        {
+            await Task.Run(() => SplashScreen.Stop(SplashScreen.StopBehavior.StopImmediate));
+        }
+    }
+}
