@@ -64,10 +64,15 @@ namespace Launcher
             StartCoroutine(CoroutineCheckAndUpdate());
         }
 
+        void OnDestroy()
+        {
+            ClearTween();
+        }
+
         private string GetPlatformUserDataPath()
         {
             var path = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.Personal),
+                Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 "Library",                    // ~/Library
                 "Application Support",         // Mac 標準處
                 mRuntimeConfig.mIsBeta
@@ -311,7 +316,7 @@ namespace Launcher
                     var files = Directory.GetFiles(iBinPath);
                     foreach (var file in files)
                     {
-                        Process.Start("chmod", $"+x {QuoteArgument(file)}");
+                        Process.Start("chmod", $"+x {QuoteArgument(file)}")?.WaitForExit();
                     }
                 }
             }
