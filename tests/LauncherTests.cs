@@ -176,9 +176,10 @@ namespace Tests
                 aWriter.Write(GameScript());
             }
 
+            var aZip = aStream.ToArray();
             mServer.Put("macOS/VersionSet/" + iVersionFile, Encoding.UTF8.GetBytes(iVersion + "\n"));
-            mServer.Put($"macOS/Version/{iVersion}/Evbelor.zip", aStream.ToArray());
-            return aStream.ToArray();
+            mServer.Put($"macOS/Version/{iVersion}/Evbelor.zip", aZip);
+            return aZip;
         }
 
         private string GameScript()
