@@ -61,9 +61,11 @@ namespace UnityEngine
         private static readonly List<MonoBehaviour> mBehaviours = new();
         private static readonly Stopwatch mClock = Stopwatch.StartNew();
         private static double mLastFrameTime;
+        internal static int mMainThread;
 
         public static void StartUp(Assembly iScripts)
         {
+            mMainThread = Environment.CurrentManagedThreadId;
             foreach (var aType in iScripts.GetTypes())
             {
                 foreach (var aMethod in aType.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
@@ -277,6 +279,11 @@ namespace UnityEngine.Rendering
 
         public static void Stop(StopBehavior iBehavior)
         {
+            if (Environment.CurrentManagedThreadId != Engine.mMainThread)
+            {
+                throw new InvalidOperationException("Stop can only be called from the main thread");
+            }
+
             isFinished = true;
         }
     }

@@ -65,9 +65,12 @@ namespace Tests
             Assert.Equal(aStopped, aLauncher.mConnecting.localEulerAngles.z);
         }
 
-        [Fact]
-        public void FreshInstall_DownloadsUnpacksAndStartsTheGame()
+        [Theory]
+        [InlineData(0)]
+        [InlineData(31000)] // a slow download
+        public void FreshInstall_DownloadsUnpacksAndStartsTheGame(int iZipDelayMilliseconds)
         {
+            mServer.mZipDelayMilliseconds = iZipDelayMilliseconds;
             var aZip = Publish("VersionProduction.txt", VERSION, true);
 
             var (aLauncher, aQuit) = Launch(false);
@@ -221,6 +224,7 @@ namespace Tests
         private readonly ConcurrentDictionary<string, byte[]> mFiles = new();
         public readonly ConcurrentDictionary<string, int> mRequests = new();
         public readonly string mUrl;
+        public int mZipDelayMilliseconds;
 
         public FileServer()
         {
@@ -261,6 +265,7 @@ namespace Tests
                 aResponse.ContentLength64 = aContent.Length;
                 if (aRequest.HttpMethod != "HEAD")
                 {
+                    await Task.Delay(aRequest.Url.AbsolutePath.EndsWith(".zip") ? mZipDelayMilliseconds : 0);
                     await aResponse.OutputStream.WriteAsync(aContent);
                 }
             }

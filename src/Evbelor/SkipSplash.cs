@@ -16,9 +16,9 @@ namespace Evbelor
             AsyncSkip();
         }
 
-        static async void AsyncSkip()
+        static void AsyncSkip()
         {
-            await Task.Run(() => SplashScreen.Stop(SplashScreen.StopBehavior.StopImmediate));
+            SplashScreen.Stop(SplashScreen.StopBehavior.StopImmediate);
         }
     }
 }

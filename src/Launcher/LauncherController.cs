@@ -121,6 +121,11 @@ namespace Launcher
 
             // 需要更新
             yield return CoroutineDownloadAndExtract(remoteVersion);
+            if (mIsUpdateFailed)
+            {
+                yield break;
+            }
+
             UpdateStatus("更新完成，準備啟動軟體...");
             LaunchGame();
         }
@@ -202,7 +207,7 @@ namespace Launcher
             using (var aDownloadRequest = new UnityWebRequest(aDownloadUrl, UnityWebRequest.kHttpVerbGET))
             {
                 aDownloadRequest.downloadHandler = new DownloadHandlerFile(aTempZipPath);
-                aDownloadRequest.timeout = 30;
+                aDownloadRequest.timeout = 0; // 0：不限時
 
                 aDownloadRequest.SendWebRequest();
 
@@ -220,6 +225,7 @@ namespace Launcher
                 {
                     Debug.LogError($"下載失敗：{aDownloadUrl}, Error: {aDownloadRequest.error}");
                     UpdateStatus("下載失敗，請聯絡客服。");
+                    mIsUpdateFailed = true;
                     yield break;
                 }
             }
@@ -278,6 +284,7 @@ namespace Launcher
             {
                 Debug.LogError($"解壓縮失敗：{aE}");
                 UpdateStatus("解壓縮失敗，請稍後再試。");
+                mIsUpdateFailed = true;
             }
             finally
             {
@@ -369,6 +376,7 @@ namespace Launcher
         }
 
         private bool mIsRetryingDownload = false;
+        private bool mIsUpdateFailed = false;
 
         /// <summary>
         /// 嘗試重新下載並啟動
@@ -409,6 +417,11 @@ namespace Launcher
         private System.Collections.IEnumerator RetryDownloadAndLaunch(string iVersion)
         {
             yield return CoroutineDownloadAndExtract(iVersion); // 重新下載
+            if (mIsUpdateFailed)
+            {
+                yield break;
+            }
+
             LaunchGame(); // 嘗試啟動
         }
 
@@ -428,7 +441,7 @@ namespace Launcher
                 }
             }
 
-            return ("0.0.0", -1);
+            return (string.Empty, -1);
         }
 
         /// <summary>
