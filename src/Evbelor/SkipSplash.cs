@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -12,10 +11,10 @@ namespace Evbelor
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSplashScreen)]
         static void BeforeSplashScreen()
         {
-            AsyncSkip();
+            StopSplashScreen();
         }
 
-        static void AsyncSkip()
+        static void StopSplashScreen()
         {
             SplashScreen.Stop(SplashScreen.StopBehavior.StopImmediate);
         }
