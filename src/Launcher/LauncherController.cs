@@ -71,7 +71,7 @@ namespace Launcher
 
         private string GetPlatformUserDataPath()
         {
-            var path = Path.Combine(
+            return Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 "Library",                    // ~/Library
                 "Application Support",         // Mac 標準處
@@ -79,8 +79,6 @@ namespace Launcher
                     ? GAME_FOLDER_BETA
                     : GAME_FOLDER
             );
-
-            return path;
         }
 
         private float mLastProgress = -1f;
@@ -165,9 +163,7 @@ namespace Launcher
         /// </summary>
         private System.Collections.IEnumerator CheckRemoteZipSize(string iVersion, Action<bool> iOnResult)
         {
-            var aZipUrl = GetZipUrl(iVersion);
-
-            using var aHeadRequest = UnityWebRequest.Head(aZipUrl);
+            using var aHeadRequest = UnityWebRequest.Head(GetZipUrl(iVersion));
             aHeadRequest.timeout = 10;
             yield return aHeadRequest.SendWebRequest();
 
@@ -253,9 +249,7 @@ namespace Launcher
                         // 移除所有文件路徑前的根目錄名稱
                         if (!string.IsNullOrEmpty(rootFolder) && relativePath.StartsWith(rootFolder + "/"))
                         {
-                            relativePath =
-                                relativePath.Substring(rootFolder
-                                    .Length + 1); // 去掉根目錄
+                            relativePath = relativePath.Substring(rootFolder.Length + 1); // 去掉根目錄
                         }
 
                         // 確保不會將空的或僅包含根目錄的路徑進行解壓
@@ -320,8 +314,7 @@ namespace Launcher
             {
                 if (Directory.Exists(iBinPath))
                 {
-                    var files = Directory.GetFiles(iBinPath);
-                    foreach (var file in files)
+                    foreach (var file in Directory.GetFiles(iBinPath))
                     {
                         Process.Start("chmod", $"+x {QuoteArgument(file)}")?.WaitForExit();
                     }
@@ -340,16 +333,14 @@ namespace Launcher
 
         private void LaunchGame()
         {
-            var gameDir = mLocalExtractPath;
-
             // 不同平台的啟動檔案不同
             var mainExe = Path.Combine(
-                gameDir,
+                mLocalExtractPath,
                 "Contents", "MacOS",
                 Path.GetFileNameWithoutExtension(EXTRACT_FOLDER));
 
 
-            if (!Directory.Exists(gameDir) || !File.Exists(mainExe))
+            if (!Directory.Exists(mLocalExtractPath) || !File.Exists(mainExe))
             {
                 TryRetryDownload();
                 return;
@@ -362,7 +353,7 @@ namespace Launcher
                 Process.Start(new ProcessStartInfo
                 {
                     FileName = "open",
-                    Arguments = QuoteArgument(gameDir),
+                    Arguments = QuoteArgument(mLocalExtractPath),
                     UseShellExecute = false
                 });
 
@@ -470,8 +461,7 @@ namespace Launcher
             mLastProgress = iProgress;
 
             mProgressImage.fillAmount = iProgress;
-            int aProgressText = Mathf.RoundToInt(iProgress * 100f);
-            mProgressPercentText.text = $"{aProgressText}%";
+            mProgressPercentText.text = $"{Mathf.RoundToInt(iProgress * 100f)}%";
         }
 
         private void PlayConnectingAnimation()
