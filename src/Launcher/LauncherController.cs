@@ -255,7 +255,7 @@ namespace Launcher
                         // 確保不會將空的或僅包含根目錄的路徑進行解壓
                         if (!string.IsNullOrEmpty(relativePath))
                         {
-                            // 構造目標文件路徑（解壓到 extractedPath 中）
+                            // 構造目標文件路徑（解壓到 mLocalExtractPath 中）
                             var destinationPath = Path.Combine(mLocalExtractPath, relativePath);
 
                             // 確保目標目錄存在
@@ -426,9 +426,9 @@ namespace Launcher
             if (File.Exists(versionFilePath))
             {
                 var versionData = File.ReadAllLines(versionFilePath);
-                if (versionData.Length >= 2 && long.TryParse(versionData[1], out long iZipSize))
+                if (versionData.Length >= 2 && long.TryParse(versionData[1], out long aZipSize))
                 {
-                    return (versionData[0].Trim(), iZipSize);
+                    return (versionData[0].Trim(), aZipSize);
                 }
             }
 
